@@ -163,8 +163,8 @@ namespace SetupClass
             bool bExist = false;
             try
             {
-                var usbs = new ManagementObjectSearcher("Select * From Win32_USBHub");
-                var data = usbs.Get();
+                using var usbs = new ManagementObjectSearcher("Select * From Win32_USBHub");
+                using var data = usbs.Get();
                 string strVID = "VID_2109";
                 string isPID = "PID_3631";
                 string isPID2 = "PID_5631";
@@ -263,6 +263,7 @@ namespace SetupClass
 
                 // 启动进程
                 process.Start();
+                Wow64RevertWow64FsRedirection(Wow64Value);
 
                 // 读取输出
                 string output = process.StandardOutput.ReadToEnd();
@@ -497,8 +498,8 @@ namespace SetupClass
             // 自定义函数从这里插入==========================================
             bool bStartApp = false;
             // SetupApp.exe is looked for in the install folder. If it is absent, the user is told
-            // and both working folders are deleted instead of starting it. m_strDir1 is relative,
-            // so it resolves against the process's current directory.
+            // and both working folders are deleted instead of starting it. m_strDir1 is relative
+            // to the install folder.
             string strEXEPath = GetUserSetupPath() + "SetupApp.exe";
             //安装完毕后去启动exe文件
             if (CheckFileIsExist(strEXEPath))
@@ -508,7 +509,7 @@ namespace SetupClass
             }
             if (!bStartApp)
             {
-                DeleteManyFiles(m_strDir1);
+                DeleteManyFiles(GetUserSetupPath() + m_strDir1);
                 DeleteManyFiles(m_strDir2);
             }
             // 自定义函数从这里插入==========================================

@@ -131,14 +131,14 @@ public class InstallerTests
     {
         using (var t = new Try())
         {
-            Directory.CreateDirectory(Dir1);
+            Directory.CreateDirectory(Path.Combine(t.Dir, "app", Dir1));
             Directory.CreateDirectory(Dir2);
 
             t.Installer().Commit(new Hashtable());
 
             Assert.Contains("Install Failed! " + Path.Combine(t.Dir, "app") + "/SetupApp.exe not exist!", t.Lines);
             Assert.Single(t.Boxes);
-            Assert.False(Directory.Exists(Dir1));
+            Assert.False(Directory.Exists(Path.Combine(t.Dir, "app", Dir1)));
             Assert.False(Directory.Exists(Dir2));
         }
     }
