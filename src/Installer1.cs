@@ -240,7 +240,7 @@ namespace SetupClass
             }
         }
 
-        private bool CheckDrvier(out string strInfo)
+        private bool CheckDriver(out string strInfo)
         {
             IntPtr Wow64Value = IntPtr.Zero;
             // File system redirection is turned off so a 32-bit installer process starts the
@@ -472,7 +472,7 @@ namespace SetupClass
 
             // The old driver package is removed only when pnputil lists it and a published name is
             // found for it.
-            if (CheckDrvier(out strInfo))
+            if (CheckDriver(out strInfo))
             {
                 var strPubName = GetDriverPubName(strInfo);
                 if (!string.IsNullOrEmpty(strPubName))
