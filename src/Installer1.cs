@@ -166,8 +166,8 @@ namespace SetupClass
                 using var usbs = new ManagementObjectSearcher("Select * From Win32_USBHub");
                 using var data = usbs.Get();
                 string strVID = "VID_2109";
-                string isPID = "PID_3631";
-                string isPID2 = "PID_5631";
+                string strPID = "PID_3631";
+                string strPID2 = "PID_5631";
                 Debug.WriteLine("----------GetUsbDev----------");
                 foreach (ManagementBaseObject item in data)
                 {
@@ -175,8 +175,8 @@ namespace SetupClass
                     var deviceID = mo.GetPropertyValue("DeviceID").ToString();
                     Debug.WriteLine(deviceID);
                     if (deviceID.ToUpper().Contains(strVID.ToUpper()) &&
-                        (deviceID.ToUpper().Contains(isPID.ToUpper()) ||
-                         deviceID.ToUpper().Contains(isPID2.ToUpper())))
+                        (deviceID.ToUpper().Contains(strPID.ToUpper()) ||
+                         deviceID.ToUpper().Contains(strPID2.ToUpper())))
                     {
                         bExist = true;
                         break;
