@@ -171,8 +171,7 @@ namespace SetupClass
                 Debug.WriteLine("----------GetUsbDev----------");
                 foreach (ManagementBaseObject item in data)
                 {
-                    ManagementObject mo = (ManagementObject)item;
-                    var deviceID = mo.GetPropertyValue("DeviceID").ToString();
+                    var deviceID = item.GetPropertyValue("DeviceID").ToString();
                     Debug.WriteLine(deviceID);
                     if (deviceID.ToUpper().Contains(strVID.ToUpper()) &&
                         (deviceID.ToUpper().Contains(strPID.ToUpper()) ||

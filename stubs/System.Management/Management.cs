@@ -41,7 +41,7 @@ namespace System.Management
                     }
                     string serial = Path.Combine(device, "serial");
                     string instance = File.Exists(serial) ? File.ReadAllText(serial).Trim() : Path.GetFileName(device);
-                    hubs.Add(new ManagementObject("USB\\VID_" + File.ReadAllText(vendor).Trim().ToUpperInvariant()
+                    hubs.Add(new ManagementBaseObject("USB\\VID_" + File.ReadAllText(vendor).Trim().ToUpperInvariant()
                         + "&PID_" + File.ReadAllText(product).Trim().ToUpperInvariant() + "\\" + instance));
                 }
             }
@@ -88,13 +88,6 @@ namespace System.Management
                 throw new NotSupportedException("Only DeviceID is answered here.");
             }
             return deviceId;
-        }
-    }
-
-    public class ManagementObject : ManagementBaseObject
-    {
-        internal ManagementObject(string deviceId) : base(deviceId)
-        {
         }
     }
 }
