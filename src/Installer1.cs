@@ -499,7 +499,8 @@ namespace SetupClass
             // SetupApp.exe is looked for in the install folder. If it is absent, the user is told
             // and both working folders are deleted instead of starting it. m_strDir1 is relative
             // to the install folder.
-            string strEXEPath = GetUserSetupPath() + "SetupApp.exe";
+            string strSetupPath = GetUserSetupPath();
+            string strEXEPath = strSetupPath + "SetupApp.exe";
             //安装完毕后去启动exe文件
             if (CheckFileIsExist(strEXEPath))
             {
@@ -508,7 +509,7 @@ namespace SetupClass
             }
             if (!bStartApp)
             {
-                DeleteManyFiles(GetUserSetupPath() + m_strDir1);
+                DeleteManyFiles(strSetupPath + m_strDir1);
                 DeleteManyFiles(m_strDir2);
             }
             // 自定义函数从这里插入==========================================
